@@ -4,7 +4,6 @@ using Microsoft.ServiceFabric.Services.Remoting.Client;
 using Microsoft.ServiceFabric.Services.Runtime;
 using SolviLix.Platform.Common;
 using SolviLix.Platform.SF.ActorsBase;
-using SolviLix.Platform.Types;
 using System;
 using System.Diagnostics;
 using System.Fabric;
