@@ -641,11 +641,11 @@ namespace SolviLix.Platform.SF.ServiceManager
         public async Task<ServiceOperationResult> UpdateServiceAsync(ServiceDescriptor service)
         {
             PlatformStatefulServiceEventSource.Current.VerboseMessage(this.Context, $"About to stop service {service.ServiceID}");
-            IReliableDictionary<string, ServiceDescriptor> services = await this.StateManager.GetOrAddAsync<IReliableDictionary<string, ServiceDescriptor>>(BusServiceInfoDict);
+            IReliableDictionary<string, ServiceInfo> services = await this.StateManager.GetOrAddAsync<IReliableDictionary<string, ServiceInfo>>(BusServiceInfoDict);
 
             using (ITransaction tx = this.StateManager.CreateTransaction())
             {
-                await services.SetAsync(tx, service.ServiceID, service);
+                await services.SetAsync(tx, service.ServiceID, NewBusServiceInfo(service));
                 await tx.CommitAsync();
             }
 
