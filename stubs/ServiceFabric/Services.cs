@@ -68,7 +68,7 @@ namespace Microsoft.ServiceFabric.Services.Runtime
             }
 
             protected override void OnEventWritten(EventWrittenEventArgs eventData) =>
-                Console.WriteLine($"{eventData.Level} {eventData.EventName}: {string.Join(", ", eventData.Payload)}");
+                Console.WriteLine($"{eventData.EventName}: {string.Join(", ", eventData.Payload)}");
         }
     }
 }
