@@ -4,6 +4,7 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
     using System.Collections.Generic;
     using System.Fabric;
     using System.Fabric.Description;
+    using System.IO;
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
@@ -30,8 +31,10 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
         private readonly ServiceManager manager = new ServiceManager(new StatefulServiceContext(App, ServiceName));
 
         [Fact]
-        public async Task Main_OpensTheReplicaThatCallersReach()
+        public async Task Main_RegistersTheType_OpensTheReplicaThatCallersReach()
         {
+            StringWriter console = new StringWriter();
+            Console.SetOut(console);
             new Thread(() => typeof(ServiceManager).Assembly.EntryPoint.Invoke(null, null)) { IsBackground = true }.Start();
             IBusinessServiceManager proxy = null;
             for (int tries = 0; proxy == null && tries < 100; tries++)
@@ -46,6 +49,7 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
                 }
             }
 
+            Assert.True(SpinWait.SpinUntil(() => { lock (Console.Out) { return console.ToString().Contains("ServiceTypeRegistered: "); } }, 10000));
             Assert.Equal("main/1", (await proxy.CreateOrUpdateBusServiceAsync(Bus("main/1"))).Data);
             Assert.Equal("main/1", Assert.Single(await proxy.GetServiceListAsync(None)).Service.ServiceID);
         }
