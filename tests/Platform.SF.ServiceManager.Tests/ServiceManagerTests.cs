@@ -36,20 +36,10 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
             StringWriter console = new StringWriter();
             Console.SetOut(console);
             new Thread(() => typeof(ServiceManager).Assembly.EntryPoint.Invoke(null, null)) { IsBackground = true }.Start();
-            IBusinessServiceManager proxy = null;
-            for (int tries = 0; proxy == null && tries < 100; tries++)
-            {
-                try
-                {
-                    proxy = ServiceProxy.Create<IBusinessServiceManager>(ServiceName);
-                }
-                catch (InvalidOperationException)
-                {
-                    await Task.Delay(100);
-                }
-            }
 
+            // Main writes the event once the replica is open.
             Assert.True(SpinWait.SpinUntil(() => { lock (Console.Out) { return console.ToString().Contains("ServiceTypeRegistered: "); } }, 10000));
+            IBusinessServiceManager proxy = ServiceProxy.Create<IBusinessServiceManager>(ServiceName);
             Assert.Equal("main/1", (await proxy.CreateOrUpdateBusServiceAsync(Bus("main/1"))).Data);
             Assert.Equal("main/1", Assert.Single(await proxy.GetServiceListAsync(None)).Service.ServiceID);
         }
