@@ -45,7 +45,7 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
         }
 
         [Fact]
-        public async Task UpdateConfiguration_RegistersServices_FlagsOrDropsUnlisted_KeepsPrevious()
+        public async Task UpdateConfiguration_RegistersServices_FlagsOrDropsUnlisted_KeepsPreviousAndReportedStatus()
         {
             await this.manager.UpdateConfiguration(Config(new[] { Bus("cfg/a"), Bus("cfg/b") }, Host("cfg-a"), Host("cfg-b")), None);
             string version = await this.manager.GetApplicationVersion();
@@ -55,6 +55,7 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
             Assert.All(bus, s => Assert.Equal(ServiceStatus.Disabled, s.ReportedStatus.Status));
             Assert.All(bus, s => Assert.Contains(ActorUpdates(s.Service.ServiceID), u => u.CurrentAppVersion == version && u.Descriptor.ServiceID == s.Service.ServiceID));
             Assert.Equal(2, (await this.manager.GetHostServicesListAsync(None)).Count);
+            await this.manager.ReportServiceCurrentStatus("cfg/a", new ServiceOperationalStatus { Status = ServiceStatus.Enabled });
 
             await this.manager.UpdateConfiguration(Config(new[] { Bus("cfg/a") }, Host("cfg-a")), None);
 
@@ -62,6 +63,7 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
             Assert.True(left.Service.RemovalRequested && left.Service.Job.StopRequested);
             Assert.True(ActorUpdates("cfg/b").Last().Descriptor.RemovalRequested);
             Assert.False((await this.Listed("cfg/a")).Service.RemovalRequested);
+            Assert.Equal(ServiceStatus.Enabled, (await this.Listed("cfg/a")).ReportedStatus.Status);
             Assert.Equal(Host("cfg-a").ServiceUri, Assert.Single(await this.manager.GetHostServicesListAsync(None)).Service.ServiceUri);
             Assert.Equal(version, await this.Setting("AppPrevVersionKey"));
             Assert.Equal(version, (await this.Setting("AppPrevDataKey")).Deserialize<ApplicationCommonData>().Version);
@@ -166,11 +168,12 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
         }
 
         [Fact]
-        public async Task DeleteService_RemovesIt_AndTellsTheActor()
+        public async Task DeleteService_RemovesIt_AndTellsTheActor_ALaterReportIsDropped()
         {
             await this.manager.CreateOrUpdateBusServiceAsync(Bus("bus/delete"));
 
             Assert.True((await this.manager.DeleteServiceAsync("bus/delete")).Succeeded);
+            await this.manager.ReportServiceCurrentStatus("bus/delete", new ServiceOperationalStatus { Status = ServiceStatus.Disabled });
 
             Assert.Null(await this.Listed("bus/delete"));
             Assert.True(ActorUpdates("bus/delete").Last().Descriptor.RemovalRequested);
@@ -253,13 +256,15 @@ namespace SolviLix.Platform.SF.ServiceManager.Tests
         }
 
         [Fact]
-        public async Task ReportHostServiceCurrentStatus_IsListed()
+        public async Task ReportHostServiceCurrentStatus_IsListed_UnregisteredIsDropped()
         {
             await this.manager.CreateOrUpdateHostServiceRegistrationAsync(Host("host-report"));
 
             await this.manager.ReportHostServiceCurrentStatus(Host("host-report").ServiceUri, new ServiceOperationalStatus { Status = ServiceStatus.Enabled, Message = "listening" });
 
             Assert.Equal("listening", (await this.ListedHost("host-report")).ReportedStatus.Message);
+            await this.manager.ReportHostServiceCurrentStatus(Host("host-unregistered").ServiceUri, new ServiceOperationalStatus());
+            Assert.Null(await this.ListedHost("host-unregistered"));
         }
 
         [Fact]

@@ -101,11 +101,13 @@ namespace SolviLix.Platform.SF.ServiceManager
             }
 
             IEnumerable<HostServiceInfo> removeServices = allExisting.Where(e => appConfig.ListeningServices?.Any(s => s.ServiceUri == e.Service.ServiceUri) != true);
-            List<Task> regTasks = removeServices.Select(s => this.DeleteHostServiceRegistrationAsync(s.Service.ServiceUri)).ToList();
+            List<Task> regTasks = removeServices.Select(async s =>
+            {
+                await this.DeleteHostServiceInstancesAsync(s.Service.ServiceUri);
+                await this.DeleteHostServiceRegistrationAsync(s.Service.ServiceUri);
+            }).ToList();
 
             regTasks.AddRange(appConfig.ListeningServices?.Select(s => this.CreateOrUpdateHostServiceRegistrationAsync(s)).ToList() ?? new List<Task>());
-
-            regTasks.AddRange(removeServices.Select(s => this.DeleteHostServiceInstancesAsync(s.Service.ServiceUri)).ToList());
 
             await Task.WhenAll(regTasks);
         }
@@ -133,12 +135,20 @@ namespace SolviLix.Platform.SF.ServiceManager
 
                 if (removeServices.Any())
                 {
-                    removeServices.Select(srvInfo => this.RequestStopAndRemoval(srvInfo, servicesDict, tx)).ToList();
+                    foreach (ServiceInfo srvInfo in removeServices)
+                    {
+                        await this.RequestStopAndRemoval(srvInfo, servicesDict, tx);
+                    }
                 }
 
                 if (appConfig.ScheduledServices?.Any() == true)
                 {
-                    appConfig.ScheduledServices.Select(async service => await servicesDict.SetAsync(tx, service.ServiceID, NewBusServiceInfo(service))).ToList();
+                    foreach (ServiceDescriptor service in appConfig.ScheduledServices)
+                    {
+                        ServiceInfo srvInfo = NewBusServiceInfo(service);
+                        srvInfo.ReportedStatus = allExisting.FirstOrDefault(e => e.Service.ServiceID == service.ServiceID)?.ReportedStatus ?? srvInfo.ReportedStatus;
+                        await servicesDict.SetAsync(tx, service.ServiceID, srvInfo);
+                    }
                 }
 
                 await tx.CommitAsync();
@@ -659,6 +669,11 @@ namespace SolviLix.Platform.SF.ServiceManager
             using (ITransaction tx = this.StateManager.CreateTransaction())
             {
                 ConditionalValue<ServiceInfo> tmp = await servicesDict.TryGetValueAsync(tx, serviceID);
+                if (!tmp.HasValue)
+                {
+                    return;
+                }
+
                 ServiceInfo srv = tmp.Value.Clone();
                 srv.ReportedStatus = status;
                 await servicesDict.SetAsync(tx, serviceID, srv);
@@ -673,6 +688,11 @@ namespace SolviLix.Platform.SF.ServiceManager
             using (ITransaction tx = this.StateManager.CreateTransaction())
             {
                 ConditionalValue<HostServiceInfo> tmp = await servicesDict.TryGetValueAsync(tx, serviceUri);
+                if (!tmp.HasValue)
+                {
+                    return;
+                }
+
                 HostServiceInfo srv = tmp.Value.Clone();
                 srv.ReportedStatus = status;
                 await servicesDict.SetAsync(tx, serviceUri, srv);
