@@ -385,7 +385,7 @@ namespace SolviLix.Platform.SF.ServiceManager
             IReliableDictionary<string, HostServiceInfo> servicesDict = await this.StateManager.GetOrAddAsync<IReliableDictionary<string, HostServiceInfo>>(HostServiceInfoDict);
             using (ITransaction tx = this.StateManager.CreateTransaction())
             {
-                ConditionalValue<HostServiceInfo> existing = await servicesDict.TryRemoveAsync(tx, serviceUri);
+                await servicesDict.TryRemoveAsync(tx, serviceUri);
 
                 await tx.CommitAsync();
             }
@@ -550,7 +550,6 @@ namespace SolviLix.Platform.SF.ServiceManager
             IReliableDictionary<string, string> settings = await this.StateManager.GetOrAddAsync<IReliableDictionary<string, string>>(AppDataDict);
 
             ServiceInfo srv = null;
-            Exception exSending = null;
             string appVersion;
 
             using (ITransaction tx = this.StateManager.CreateTransaction())
@@ -587,8 +586,7 @@ namespace SolviLix.Platform.SF.ServiceManager
             }
             catch (Exception ex)
             {
-                exSending = ex;
-                PlatformStatefulServiceEventSource.Current.WarningMessage(this.Context, new { Message = "Error calling actor to stop service.", ServiceId = serviceID, ExceptionMessage = exSending.GetBaseException().Message });
+                PlatformStatefulServiceEventSource.Current.WarningMessage(this.Context, new { Message = "Error calling actor to stop service.", ServiceId = serviceID, ExceptionMessage = ex.GetBaseException().Message });
             }
 
             return ServiceOperationResult.Success();
